@@ -6,6 +6,8 @@ using System.Management;
 namespace CardBaseProg
 {
     public delegate void delegateChangeDeviceConect(int nport);
+    public delegate void delegateChangeStateProgrammingProc(int state, int percent);
+    public delegate void delegateError(int nerr, string error_text);
     class Device_CardBase
     {
         // Callback, вызываемый при изменении порта устройства
