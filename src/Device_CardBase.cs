@@ -312,7 +312,7 @@ namespace CardBaseProg
                     _working_programm_thread = false;
                     return;
                 }
-                OnChangeStateProgrammingProc((int)(((i * sizeOneSector) * 100)/_data_buffer.Length));
+                OnChangeStateProgrammingProc(((i * sizeOneSector) * 100)/_data_buffer.Length);
                 Thread.Sleep(0);
             }
             // если есть остаток < размера сектора, то их записываем
@@ -323,7 +323,7 @@ namespace CardBaseProg
                     sector[j] = _data_buffer[byte_buffer++];
 
                 for (int j = length_sector; j < sizeOneSector; j++)
-                    sector[j] = (int)255;
+                    sector[j] = 255;
 
                 if ((res = iWriteSector(quantity_sectors, sector, ref error_text)) != 0)
                 {
