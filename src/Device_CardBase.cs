@@ -113,7 +113,7 @@ namespace CardBaseProg
             return GetSizeSector();
         }
         //=====================================================================
-        public static int iGetQuatitySectors()
+        public static int iGetQuantitySectors()
         {
             return GetQuantitySectors();
         }
